@@ -1,0 +1,6 @@
+using System.Text.Json;
+
+namespace RemoteDesktop.Protocol
+{
+    public sealed record Signal(string SessionId, JsonElement Payload) : SignalingMessage;
+}
