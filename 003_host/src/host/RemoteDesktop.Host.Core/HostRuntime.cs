@@ -63,7 +63,7 @@ public sealed partial class HostRuntime : IAsyncDisposable
     public HostRuntime(HostConfig config) : this(config,
         new RelayClient(new Uri(string.IsNullOrWhiteSpace(config.RelayUrl)
             ? "wss://relay-tidak-dipakai.invalid/ws/host" // never dialled: StartAsync doesn't run the relay without a RelayUrl
-            : config.RelayUrl)!, config.HostId))
+            : config.RelayUrl)!, config.HostId, typeof(HostRuntime).Assembly.GetName().Version!.ToString()))
     { }
 
     internal HostRuntime(HostConfig config, RelayClient relay)
@@ -93,8 +93,8 @@ public sealed partial class HostRuntime : IAsyncDisposable
                 onViewerJoined: id => OnViewerJoinedAsync(id, local: true),
                 onSignal: (_, payload) => { OnSignal(payload); return Task.CompletedTask; },
                 onViewerLeft: _ => { EndSession("viewer meninggalkan sesi"); return Task.CompletedTask; },
-                startDiscovery: ct => _probe.SearchAsync(ct),
-                isDiscoverable: () => _bisaDitemukan);
+                discover: ct => _probe.SearchAsync(ct),
+                mesinIniTerlihat: () => _bisaDitemukan);
         }
     }
 

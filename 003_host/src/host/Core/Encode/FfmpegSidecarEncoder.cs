@@ -140,7 +140,7 @@ public sealed class FfmpegSidecarEncoder : IFrameEncoder, IAsyncDisposable
         var settings = _settings;
         var args = FfmpegCommand.BuildArguments(settings);
 
-        var psi = new System.Diagnostics.ProcessStartInfo("ffmpeg", args)
+        var psi = new System.Diagnostics.ProcessStartInfo(settings.FfmpegPath, args)
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,

@@ -13,7 +13,7 @@ public static class Authenticator
 
     public static byte[] CreateNonce() => RandomNumberGenerator.GetBytes(VerifierBytes);
 
-    public static byte[] DeriveVerifier(string password, byte[] salt, int iterations)
+    public static byte[] DeriveVerifier(string password, byte[] salt, int iterations = DefaultIterations)
         => Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA256, VerifierBytes);
 
     public static byte[] ComputeProof(byte[] verifier, byte[] nonce)

@@ -1,0 +1,4 @@
+namespace RemoteDesktop.Protocol
+{
+    public sealed record HostHello(string HostId, string Version) : SignalingMessage;
+}

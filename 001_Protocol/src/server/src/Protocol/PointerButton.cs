@@ -1,0 +1,4 @@
+namespace RemoteDesktop.Protocol
+{
+    public sealed record PointerButton(int Button, bool Down) : InputMessage;
+}

@@ -1,0 +1,4 @@
+namespace RemoteDesktop.Protocol
+{
+    public sealed record PointerMove(double X, double Y) : InputMessage;
+}

@@ -1,0 +1,4 @@
+namespace RemoteDesktop.Protocol
+{
+    public sealed record PointerWheel(int DeltaX, int DeltaY) : InputMessage;
+}
