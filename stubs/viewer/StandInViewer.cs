@@ -65,8 +65,15 @@ public sealed partial class StandInViewer(Uri url, IReadOnlyList<string> passwor
         }
 
         _done.Cancel();
-        if (ws.State == WebSocketState.Open)
-            await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "viewer pergi", CancellationToken.None);
+        try
+        {
+            if (ws.State == WebSocketState.Open)
+                await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "viewer pergi", CancellationToken.None);
+        }
+        catch (WebSocketException)
+        {
+            // The other side went without the close handshake.
+        }
         await peer;
         log.WriteLine($"frames={_frames} keyframes={_keyframes} bytes={_bytes}");
         lock (_received)
