@@ -30,4 +30,12 @@ public class HostConfigTests
         Assert.ThrowsAny<Exception>(() => HostConfig.Load(path));
         Assert.Equal(text, File.ReadAllText(path + ".bak"));
     }
+
+    [Fact]
+    public void First_run_defaults_come_from_firstrun_json_when_there_is_one()
+    {
+        Assert.Equal(new FirstRunDefaults(null, null, false), FirstRunDefaults.Load(_dir));
+        File.WriteAllText(Path.Combine(_dir, "firstrun.json"), "{\"relayUrl\":\"wss://r.example/ws/host\",\"localEnabled\":true}");
+        Assert.Equal(new FirstRunDefaults("wss://r.example/ws/host", null, true), FirstRunDefaults.Load(_dir));
+    }
 }

@@ -214,9 +214,9 @@ public partial class MainWindow : Window
         StatusAppearance appearance = StatusAppearanceMap.From(message);
         string brushKey = appearance.Tone switch
         {
-            StatusTone.Success => "Success",
-            StatusTone.Progress => "Accent",
-            StatusTone.Danger => "Danger",
+            StatusTone.Ready => "Success",
+            StatusTone.Connected => "Accent",
+            StatusTone.Failed => "Danger",
             _ => "TextSecondary",
         };
         StatusDot.Fill = (Brush)FindResource(brushKey);
