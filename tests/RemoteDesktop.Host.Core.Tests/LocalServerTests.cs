@@ -46,6 +46,9 @@ public class LocalServerTests
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
         Assert.Equal("{\"hostId\":\"123456789\"}", await http.GetStringAsync("/api/local"));
         Assert.Equal("[]", await http.GetStringAsync("/api/ice-servers"));
+        var page = await http.GetAsync("/");
+        Assert.Equal("text/html", page.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("viewerConnect", await page.Content.ReadAsStringAsync());
 
         var url = $"ws://127.0.0.1:{port}/ws/viewer";
         using var viewer = await ConnectAsync(url, $"http://127.0.0.1:{port}");
