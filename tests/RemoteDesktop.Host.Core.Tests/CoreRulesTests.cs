@@ -1,4 +1,5 @@
 using System.Globalization;
+using RemoteDesktop.Host.Core.Local;
 using RemoteDesktop.Host.Core.Session;
 using RemoteDesktop.Host.Core.Transport;
 
@@ -92,5 +93,20 @@ public class CoreRulesTests
         Assert.False(asked);
         Assert.Equal(SetupDecision.DenyWrongOldPassword, SetupGate.Decide(true, "x", _ => false));
         Assert.Equal(SetupDecision.AllowWithOldPassword, SetupGate.Decide(true, "x", _ => true));
+    }
+
+    [Fact]
+    public void Local_address_prefers_an_adapter_with_a_gateway_and_leaves_out_loopback_and_down()
+    {
+        InterfaceAddress[] interfaces =
+        [
+            new("127.0.0.1", true, true, false), new("172.17.0.1", true, false, false),
+            new("192.168.1.20", true, false, true), new("10.9.0.2", false, false, true),
+        ];
+        var choice = LocalAddress.Choose(interfaces);
+        Assert.Equal("192.168.1.20", choice.Primary);
+        Assert.Equal(["172.17.0.1"], choice.Others);
+        Assert.Equal(["172.17.0.1", "192.168.1.20"], LocalAddress.BroadcastSources(interfaces));
+        Assert.Null(LocalAddress.Choose([interfaces[0]]).Primary);
     }
 }
