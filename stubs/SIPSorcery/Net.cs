@@ -63,10 +63,9 @@ public class RTCIceCandidateInit
     public ushort sdpMLineIndex;
 }
 
-public class MediaStreamTrack(List<VideoFormat> formats, MediaStreamStatusEnum status)
+public class MediaStreamTrack
 {
-    public List<VideoFormat> Capabilities { get; } = formats;
-    public MediaStreamStatusEnum StreamStatus { get; } = status;
+    public MediaStreamTrack(List<VideoFormat> formats, MediaStreamStatusEnum status) { }
 }
 
 public class RTCDataChannel
