@@ -99,6 +99,8 @@ public class HostSessionTests
     public void Screen_select_and_input_reach_the_native_layer()
     {
         var session = Start();
+        var selected = new List<int>();
+        session.ScreenSelected += selected.Add;
         session.HandleControl(Proof("rahasia"));
         session.HandleControl(new ScreenSelect(7)); // unknown: ignored
         session.HandleInput(new PointerMove(0, 0));
@@ -123,5 +125,6 @@ public class HostSessionTests
             "key 65 0x2",
             "key 38 0x3",
         ], _native.Calls);
+        Assert.Equal([1], selected);
     }
 }

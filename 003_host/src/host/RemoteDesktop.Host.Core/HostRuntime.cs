@@ -244,6 +244,7 @@ public sealed partial class HostRuntime : IAsyncDisposable
             };
             _session.SessionTerminated += EndSession;
             _session.KeyFrameRequested += () => _encoder?.RequestKeyFrame();
+            _session.ScreenSelected += id => _encoder?.SetOutputIndex(id);
             _session.Authenticated += () =>
             {
                 _sessionAuthenticated = true;

@@ -83,6 +83,22 @@ public sealed class FfmpegSidecarEncoder : IFrameEncoder, IAsyncDisposable
         }
     }
 
+    /// <summary>Switches the captured screen by restarting FFmpeg on that output.</summary>
+    public void SetOutputIndex(int index)
+    {
+        lock (_gate)
+        {
+            if (index == _settings.OutputIndex)
+            {
+                return;
+            }
+
+            _settings = _settings with { OutputIndex = index };
+            _deliberateRestartRequested = true;
+            TryKillCurrentProcess();
+        }
+    }
+
     /// <summary>
     /// Own the FFmpeg process for the whole session. An exit restarts it with backoff;
     /// only repeated failure before any output faults the stream.

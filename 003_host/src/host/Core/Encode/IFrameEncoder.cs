@@ -4,4 +4,5 @@ namespace RemoteDesktop.Host.Core.Encode;
 public interface IFrameEncoder : IAsyncDisposable
 {
     void RequestKeyFrame();
+    void SetOutputIndex(int index);
 }

@@ -51,6 +51,8 @@ public sealed class HostSession
     public event Action<string>? SessionTerminated;
     /// <summary>Raised on KeyframeRequest so the capture pipeline can force an IDR.</summary>
     public event Action? KeyFrameRequested;
+    /// <summary>Raised on an accepted ScreenSelect so the capture pipeline can follow that screen.</summary>
+    public event Action<int>? ScreenSelected;
     /// <summary>
     /// Raised after a failed attempt, with the attempts remaining in the
     /// five-attempt lockout budget (clamped at 0) — the same value sent as
@@ -89,6 +91,7 @@ public sealed class HostSession
             case ScreenSelect sel when State == SessionState.Active
                 && _layout.Monitors.Any(m => m.Id == sel.Id):
                 _injector.ActiveMonitorId = sel.Id;
+                ScreenSelected?.Invoke(sel.Id);
                 break;
             case KeyframeRequest when State == SessionState.Active:
                 KeyFrameRequested?.Invoke();
