@@ -34,7 +34,16 @@ if (!File.Exists(path))
     created.Save(path);
 }
 
-var config = HostConfig.Load(path);
+HostConfig config;
+try
+{
+    config = HostConfig.Load(path);
+}
+catch (InvalidDataException ex)
+{
+    Console.WriteLine("Status: Gagal memulai: " + ex.Message);
+    return 1;
+}
 if (config.CachedEncoder is null)
 {
     string? encoder = await new EncoderProbe().FindWorkingEncoderAsync(config.FfmpegPath, CancellationToken.None);
