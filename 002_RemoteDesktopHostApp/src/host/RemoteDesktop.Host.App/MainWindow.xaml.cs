@@ -21,6 +21,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        ApplySession(null); // nobody connected yet
         SourceInitialized += (_, _) => DarkTitleBar.TryApply(new WindowInteropHelper(this).Handle);
         Loaded += OnLoaded;
         _sessionTicker.Tick += (_, _) => RefreshSessionText();
@@ -35,11 +36,25 @@ public partial class MainWindow : Window
             TampilkanAlamatLokal(_config);
             _runtime = new HostRuntime(_config);
             WireRuntime(_runtime);
-            _runtime.StartAsync(_cts.Token);
+            _ = ObserveStartAsync(_runtime, ex => "Gagal memulai: " + ex.Message);
         }
         catch (Exception ex)
         {
             ApplyStatus("Gagal memulai: " + ex.Message);
+        }
+    }
+
+    // StartAsync runs as long as the runtime does, so it is awaited apart from the
+    // caller; a failure in it (a LAN port already taken) still reaches the window.
+    private async Task ObserveStartAsync(HostRuntime runtime, Func<Exception, string> failureStatus)
+    {
+        try
+        {
+            await runtime.StartAsync(_cts.Token);
+        }
+        catch (Exception ex) when (!_cts.IsCancellationRequested)
+        {
+            ApplyStatus(failureStatus(ex));
         }
     }
 
@@ -375,9 +390,10 @@ public partial class MainWindow : Window
 
             _runtime = null;
             _config = await ProbeEncoderIfMissingAsync(_config!);
+            TampilkanAlamatLokal(_config);
             _runtime = new HostRuntime(_config);
             WireRuntime(_runtime);
-            _runtime.StartAsync(_cts.Token);
+            _ = ObserveStartAsync(_runtime, ex => "Gagal memulai ulang: " + ex.Message + ". Pengaturan tetap tersimpan.");
         }
         catch (Exception ex)
         {
