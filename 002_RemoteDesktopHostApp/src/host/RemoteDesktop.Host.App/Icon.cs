@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
@@ -32,13 +33,16 @@ public static class Icon
     {
         if (d is not ContentControl control)
             return;
-        control.Content = new TextBlock
+        var glyph = new TextBlock
         {
             Text = (string?)e.NewValue,
             FontFamily = new FontFamily("Segoe MDL2 Assets"),
             RenderTransformOrigin = new Point(0.5, 0.5),
             RenderTransform = new RotateTransform(),
         };
+        // warna teks tombol itu sendiri, bukan gaya TextBlock jendela
+        glyph.SetBinding(TextBlock.ForegroundProperty, new Binding(nameof(Control.Foreground)) { Source = control });
+        control.Content = glyph;
         ApplySpin(d);
     }
 
