@@ -37,4 +37,38 @@ public class RelayTests
         await HostRuntimeLanTests.Until(() => Count("Siap menerima koneksi") == 2);
         cts.Cancel();
     }
+
+    [Fact]
+    public async Task A_LAN_viewer_during_a_relay_session_is_told_busy_and_its_leaving_keeps_that_session()
+    {
+        var port = TestPaths.FreeTcpPort();
+        await using var relay = RelayServer.Create(["--urls", $"http://127.0.0.1:{port}"]);
+        await relay.StartAsync();
+        var config = HostConfig.CreateDefault($"ws://127.0.0.1:{port}/ws/host", "rahasia", TestPaths.Ffmpeg) with
+        {
+            CachedEncoder = "libx264", LocalEnabled = true, LocalPort = TestPaths.FreeTcpPort(),
+        };
+        await using var runtime = new HostRuntime(config);
+        SessionSnapshot? session = null;
+        runtime.SessionChanged += s => session = s;
+        using var cts = new CancellationTokenSource();
+        _ = runtime.StartAsync(cts.Token);
+        var relayViewer = Task.CompletedTask;
+        await HostRuntimeLanTests.Until(() =>
+        {
+            if (relayViewer.IsCompleted) // the host may not have said hostHello yet
+                relayViewer = HostRuntimeLanTests.View($"ws://127.0.0.1:{port}/ws/viewer?hostId={config.HostId}", 100_000, "rahasia");
+            return session is { Authenticated: true, Local: false };
+        });
+        var relaySession = session!.SessionId;
+
+        var lan = await HostRuntimeLanTests.View($"ws://127.0.0.1:{config.LocalPort}/ws/viewer", 5, "rahasia");
+        Assert.Equal("busy", Assert.IsType<SessionReject>(lan.Received[^1]).Reason);
+        await Task.Delay(500); // the LAN server lets that viewer go
+        Assert.Equal(relaySession, session?.SessionId);
+
+        await runtime.DisconnectViewerAsync();
+        await relayViewer;
+        cts.Cancel();
+    }
 }

@@ -80,7 +80,7 @@ public sealed partial class HostRuntime : IAsyncDisposable
             ok ? $"Siap menerima koneksi. ID: {config.HostId}"
                : "Terputus dari relay, mencoba menyambung kembali…");
         _relay.ViewerJoined += id => OnViewerJoinedAsync(id, local: false);
-        _relay.ViewerLeft += _ => EndSession("viewer meninggalkan sesi");
+        _relay.ViewerLeft += id => EndSession("viewer meninggalkan sesi", id);
         _relay.SignalReceived += (_, payload) => OnSignal(payload);
 
         if (config.LocalEnabled)
@@ -92,7 +92,7 @@ public sealed partial class HostRuntime : IAsyncDisposable
                 port: config.LocalPort,
                 onViewerJoined: id => OnViewerJoinedAsync(id, local: true),
                 onSignal: (_, payload) => { OnSignal(payload); return Task.CompletedTask; },
-                onViewerLeft: _ => { EndSession("viewer meninggalkan sesi"); return Task.CompletedTask; },
+                onViewerLeft: id => { EndSession("viewer meninggalkan sesi", id); return Task.CompletedTask; },
                 discover: ct => _probe.SearchAsync(ct),
                 mesinIniTerlihat: () => _bisaDitemukan);
         }
@@ -142,10 +142,14 @@ public sealed partial class HostRuntime : IAsyncDisposable
         {
             isLocal = _sessionIsLocal;
         }
-        return isLocal && _local is not null
+        return SendSignalingAsync(message, isLocal, ct);
+    }
+
+    // A viewer that is turned away is answered on its own channel, not the active session's.
+    private Task SendSignalingAsync(SignalingMessage message, bool isLocal, CancellationToken ct) =>
+        isLocal && _local is not null
             ? _local.SendAsync(message, ct)
             : _relay.SendAsync(message, ct);
-    }
 
     private void EmitSession()
     {
@@ -192,28 +196,34 @@ public sealed partial class HostRuntime : IAsyncDisposable
 
     private async Task OnViewerJoinedAsync(string sessionId, bool local)
     {
+        bool blocked, busy;
         lock (_sessionGate)
         {
-            if (_sessionId is null)
+            // Checked and claimed together: two viewers joining at once can't both start a session.
+            blocked = _authCooldown.IsBlocked;
+            busy = _sessionId is not null;
+            if (!blocked && !busy)
+            {
+                _sessionId = sessionId;
                 _sessionIsLocal = local;
+            }
         }
 
-        if (_authCooldown.IsBlocked)
+        if (blocked)
         {
-            await SendSignalingAsync(new SessionReject(sessionId, "rate-limited"), CancellationToken.None);
+            await SendSignalingAsync(new SessionReject(sessionId, "rate-limited"), local, CancellationToken.None);
             CooldownTripped?.Invoke(AuthCooldownWindow);
             return;
         }
 
-        if (_sessionId is not null)
+        if (busy)
         {
-            await SendSignalingAsync(new SessionReject(sessionId, "busy"), CancellationToken.None);
+            await SendSignalingAsync(new SessionReject(sessionId, "busy"), local, CancellationToken.None);
             return;
         }
 
         try
         {
-            _sessionId = sessionId;
             _sessionCts = new CancellationTokenSource();
             _sessionStartedAt = DateTimeOffset.Now;
             _peer = null;
@@ -242,7 +252,7 @@ public sealed partial class HostRuntime : IAsyncDisposable
                 if (reason == "too-many-attempts")
                     CooldownTripped?.Invoke(AuthCooldownWindow);
             };
-            _session.SessionTerminated += EndSession;
+            _session.SessionTerminated += reason => EndSession(reason);
             _session.KeyFrameRequested += () => _encoder?.RequestKeyFrame();
             _session.ScreenSelected += id => _encoder?.SetOutputIndex(id);
             _session.Authenticated += () =>
@@ -296,7 +306,8 @@ public sealed partial class HostRuntime : IAsyncDisposable
         _encoder = encoder;
 
         var meter = new ThroughputMeter(DateTimeOffset.UtcNow);
-        if (_transport is { } transport)
+        var transport = _transport; // this session's, though the field moves on when it ends
+        if (transport is not null)
             transport.FrameSent += meter.Record;
 
         var monitor = _layout.Monitors.First(m => m.Id == _injector.ActiveMonitorId);
@@ -309,7 +320,7 @@ public sealed partial class HostRuntime : IAsyncDisposable
         try
         {
             await foreach (var frame in encoder.ReadFramesAsync(ct))
-                _transport!.SendFrame(frame);
+                transport?.SendFrame(frame);
         }
         catch (OperationCanceledException)
         {
@@ -372,7 +383,8 @@ public sealed partial class HostRuntime : IAsyncDisposable
                 .Replace("ws://", "http://")
                 .Replace("/ws/host", "/api/ice-servers");
 
-    private void EndSession(string reason)
+    /// <param name="onlySessionId">When given, ends the session only if it is still that one (a viewer turned away leaving ends nothing).</param>
+    private void EndSession(string reason, string? onlySessionId = null)
     {
         CancellationTokenSource? cts;
         HostSession? session;
@@ -381,7 +393,7 @@ public sealed partial class HostRuntime : IAsyncDisposable
         long epoch;
         lock (_sessionGate)
         {
-            if (_sessionId is null)
+            if (_sessionId is null || (onlySessionId is not null && onlySessionId != _sessionId))
                 return;
             cts = _sessionCts;
             session = _session;

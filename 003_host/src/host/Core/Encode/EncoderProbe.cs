@@ -30,6 +30,7 @@ public sealed class EncoderProbe
             using var process = Process.Start(psi)!;
             var output = process.StandardOutput.ReadToEndAsync(ct);
             var errors = process.StandardError.ReadToEndAsync(ct);
+            using var stop = ct.Register(() => process.Kill(entireProcessTree: true)); // a cancelled probe leaves no encoder behind
             await Task.WhenAll(output, errors, process.WaitForExitAsync(ct));
             return process.ExitCode == 0;
         }

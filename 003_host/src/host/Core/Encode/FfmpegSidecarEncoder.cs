@@ -163,7 +163,7 @@ public sealed class FfmpegSidecarEncoder : IFrameEncoder, IAsyncDisposable
             CreateNoWindow = true,
         };
 
-        var process = new System.Diagnostics.Process { StartInfo = psi };
+        using var process = new System.Diagnostics.Process { StartInfo = psi };
         var stderr = new List<string>();
 
         try
@@ -178,7 +178,10 @@ public sealed class FfmpegSidecarEncoder : IFrameEncoder, IAsyncDisposable
         lock (_gate)
         {
             _process = process;
-            _deliberateRestartRequested = false;
+            if (_settings == settings)
+                _deliberateRestartRequested = false;
+            else
+                TryKillCurrentProcess(); // settings changed before this launch was registered: restart with them
         }
 
         process.ErrorDataReceived += (_, e) =>
@@ -298,6 +301,8 @@ public sealed class FfmpegSidecarEncoder : IFrameEncoder, IAsyncDisposable
         {
             try { await loop; } catch (OperationCanceledException) { }
         }
+
+        _lifetimeCts?.Dispose();
 
         _frames.Writer.TryComplete();
     }

@@ -185,11 +185,11 @@ public sealed class LocalServer : IAsyncDisposable
                 await _onViewerLeft(sesiSelesai);
             }
 
-            if (ws.State == WebSocketState.CloseReceived)
+            if (ws.State is WebSocketState.CloseReceived or WebSocketState.Open)
             {
                 try
                 {
-                    await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "sesi selesai", CancellationToken.None);
+                    await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "sesi selesai", CancellationToken.None);
                 }
                 catch (WebSocketException)
                 {

@@ -31,6 +31,7 @@ public sealed class ReplyThrottle
             },
             (_, sebelumnya) =>
             {
+                boleh = false; // pabrik yang kalah balapan bisa sudah menyetelnya
                 if (now - sebelumnya < _window) return sebelumnya;
                 boleh = true;
                 return now;
