@@ -340,6 +340,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             ApplyStatus("Gagal memutus sesi: " + ex.Message);
+            DisconnectButton.IsEnabled = _runtime?.HasActiveSession ?? false; // the viewer is still there: let the user try again
         }
     }
 
