@@ -50,16 +50,14 @@ public class RelayTests
         };
         await using var runtime = new HostRuntime(config);
         SessionSnapshot? session = null;
+        var ready = false;
         runtime.SessionChanged += s => session = s;
+        runtime.StatusChanged += m => ready |= m.StartsWith("Siap menerima koneksi. ID", StringComparison.Ordinal);
         using var cts = new CancellationTokenSource();
         _ = runtime.StartAsync(cts.Token);
-        var relayViewer = Task.CompletedTask;
-        await HostRuntimeLanTests.Until(() =>
-        {
-            if (relayViewer.IsCompleted) // the host may not have said hostHello yet
-                relayViewer = HostRuntimeLanTests.View($"ws://127.0.0.1:{port}/ws/viewer?hostId={config.HostId}", 100_000, "rahasia");
-            return session is { Authenticated: true, Local: false };
-        });
+        await HostRuntimeLanTests.Until(() => ready);
+        var relayViewer = HostRuntimeLanTests.View($"ws://127.0.0.1:{port}/ws/viewer?hostId={config.HostId}", 100_000, "rahasia");
+        await HostRuntimeLanTests.Until(() => session is { Authenticated: true, Local: false });
         var relaySession = session!.SessionId;
 
         var lan = await HostRuntimeLanTests.View($"ws://127.0.0.1:{config.LocalPort}/ws/viewer", 5, "rahasia");
