@@ -236,8 +236,7 @@ public partial class MainWindow : Window
         };
         StatusDot.Fill = (Brush)FindResource(brushKey);
         StatusHeadline.Text = appearance.Headline;
-        var tray = (App)System.Windows.Application.Current;
-        tray.SetTrayStatus(appearance.Headline);
+        ((App)System.Windows.Application.Current).SetTrayStatus(appearance.Headline);
     }
 
     private void WireRuntime(HostRuntime runtime)

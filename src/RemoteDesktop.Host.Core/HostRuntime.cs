@@ -63,7 +63,7 @@ public sealed partial class HostRuntime : IAsyncDisposable
     public HostRuntime(HostConfig config) : this(config,
         new RelayClient(new Uri(string.IsNullOrWhiteSpace(config.RelayUrl)
             ? "wss://relay-tidak-dipakai.invalid/ws/host" // never dialled: StartAsync doesn't run the relay without a RelayUrl
-            : config.RelayUrl)!, config.HostId, typeof(HostRuntime).Assembly.GetName().Version!.ToString()))
+            : config.RelayUrl), config.HostId, typeof(HostRuntime).Assembly.GetName().Version!.ToString()))
     { }
 
     internal HostRuntime(HostConfig config, RelayClient relay)
@@ -249,7 +249,7 @@ public sealed partial class HostRuntime : IAsyncDisposable
             _session.AuthAttemptFailed += n => AuthAttemptFailed?.Invoke(n);
             _session.SessionTerminated += reason =>
             {
-                if (reason == "too-many-attempts")
+                if (reason == HostSession.TooManyAttemptsReason)
                     CooldownTripped?.Invoke(AuthCooldownWindow);
             };
             _session.SessionTerminated += reason => EndSession(reason);
@@ -373,7 +373,7 @@ public sealed partial class HostRuntime : IAsyncDisposable
     {
         session.SessionTerminated += reason =>
         {
-            if (reason == "too-many-attempts")
+            if (reason == HostSession.TooManyAttemptsReason)
                 cooldown.Trip();
         };
     }

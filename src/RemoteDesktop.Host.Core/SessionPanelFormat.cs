@@ -37,8 +37,7 @@ public static class SessionPanelFormat
 
     public static string StatsLine(SessionStats s, IFormatProvider? culture = null)
     {
-        IFormatProvider c = culture ?? CultureInfo.CurrentCulture;
-        return string.Create(c, $"{EncoderLabel(s.Encoder)} · {s.SendHeight}p · {s.Fps:0} fps · {s.Mbps:0.0} Mbps");
+        return string.Create(culture ?? CultureInfo.CurrentCulture, $"{EncoderLabel(s.Encoder)} · {s.SendHeight}p · {s.Fps:0} fps · {s.Mbps:0.0} Mbps");
     }
 
     public static string EncoderLabel(string encoder) => encoder switch

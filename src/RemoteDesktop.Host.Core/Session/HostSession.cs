@@ -77,7 +77,7 @@ public sealed class HostSession
         State = SessionState.Authenticating;
         return new AuthChallenge(
             SaltBase64: Convert.ToBase64String(_salt),
-            Iterations: 210000,
+            Iterations: Authenticator.DefaultIterations,
             NonceBase64: Convert.ToBase64String(_nonce));
     }
 

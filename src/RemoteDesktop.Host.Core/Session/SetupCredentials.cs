@@ -33,7 +33,7 @@ public static class PasswordChange
             return false;
         }
 
-        var derived = Authenticator.DeriveVerifier(candidate, salt, 210000);
+        var derived = Authenticator.DeriveVerifier(candidate, salt, Authenticator.DefaultIterations);
         return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(derived, storedVerifier);
     }
 
@@ -49,7 +49,7 @@ public static class PasswordChange
     /// </summary>
     public static PasswordCredential DeriveWithSalt(string newPassword, string saltBase64)
     {
-        var derived = Authenticator.DeriveVerifier(newPassword, Convert.FromBase64String(saltBase64), 210000);
+        var derived = Authenticator.DeriveVerifier(newPassword, Convert.FromBase64String(saltBase64), Authenticator.DefaultIterations);
         return new PasswordCredential(saltBase64, Convert.ToBase64String(derived));
     }
 }
@@ -81,7 +81,7 @@ public static class SetupCredentials
             null => existingAdminVerifierBase64,
             "" => null,
             _ => Convert.ToBase64String(
-                    Authenticator.DeriveVerifier(adminKey, Convert.FromBase64String(credential.SaltBase64), 210000)),
+                    Authenticator.DeriveVerifier(adminKey, Convert.FromBase64String(credential.SaltBase64), Authenticator.DefaultIterations)),
         };
 
         return (credential, adminVerifier);
